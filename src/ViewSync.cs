@@ -322,7 +322,7 @@ namespace ViewSync
                 // the new session would write into the file that is about to be moved away.
                 RotateLogFilesOnStartup(logFilePath, ViewSyncRetainedStartupLogCount);
 
-                ViewSyncLog.Initialize(new Solletro.Logging.SolletroLogOptions
+                ViewSyncLog.Initialize(new Pelogic.Logging.PelogicLogOptions
                 {
                     ApplicationName = resolvedAppName,
                     LogFilePath = logFilePath,
@@ -433,16 +433,16 @@ namespace ViewSync
         /// The SOLLETRO_LOG_LEVEL variable is matched case-insensitively against the level names. A
         /// missing or unknown value falls back to Debug, so file logging stays verbose by default.
         /// </summary>
-        private static Solletro.Logging.SolletroLogLevel GetConfiguredSolletroLogLevel()
+        private static Pelogic.Logging.PelogicLogLevel GetConfiguredSolletroLogLevel()
         {
             string configuredLevel = Environment.GetEnvironmentVariable("SOLLETRO_LOG_LEVEL");
             if (!string.IsNullOrWhiteSpace(configuredLevel) &&
-                Enum.TryParse<Solletro.Logging.SolletroLogLevel>(configuredLevel, true, out Solletro.Logging.SolletroLogLevel parsedLevel))
+                Enum.TryParse<Pelogic.Logging.PelogicLogLevel>(configuredLevel, true, out Pelogic.Logging.PelogicLogLevel parsedLevel))
             {
                 return parsedLevel;
             }
 
-            return Solletro.Logging.SolletroLogLevel.Debug;
+            return Pelogic.Logging.PelogicLogLevel.Debug;
         }
 
         private Result SetupRibbon(UIControlledApplication application)

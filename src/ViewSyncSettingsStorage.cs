@@ -53,7 +53,7 @@ namespace ViewSync
             _Live2DSectionLineWeight = 6;
         }
 
-        public bool SaveAppSettings(string userAppDatapath, bool saveAnyway, string docPathName)
+        public bool SaveAppSettings(string userAppDatapath, bool saveAnyway = false, string docPathName = null)
         {
             if (_settingsChanged || saveAnyway == true)
             {
@@ -116,7 +116,7 @@ namespace ViewSync
             return _settingsChanged == false;
         }
 
-        public bool LoadAppSettings(string userAppDatapath, string docPathName)
+        public bool LoadAppSettings(string userAppDatapath, string docPathName = null)
         {
             XmlSerializer xmlSerializer = null;
             FileStream fs = null;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ViewSync.Extensions;
 using ViewSync.Utilities;
-using ViewSyncComboBoxLibrary;
 using System.Globalization;
 
 namespace ViewSync
@@ -81,7 +80,7 @@ namespace ViewSync
 
         private static void TraceSync(string message)
         {
-            if (!ViewSyncLog.IsEnabled(Solletro.Logging.SolletroLogLevel.Debug))
+            if (!ViewSyncLog.IsEnabled(Pelogic.Logging.PelogicLogLevel.Debug))
                 return;
 
             ViewSyncLog.Debug($"{SyncTracePrefix} {message}");
@@ -93,7 +92,7 @@ namespace ViewSync
         /// </summary>
         private static bool IsSyncDiagnosticsEnabled()
         {
-            return ViewSyncLog.IsEnabled(Solletro.Logging.SolletroLogLevel.Debug);
+            return ViewSyncLog.IsEnabled(Pelogic.Logging.PelogicLogLevel.Debug);
         }
 
         private static string FormatPoint(XYZ point)

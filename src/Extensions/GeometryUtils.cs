@@ -90,7 +90,7 @@ namespace ViewSync.Extensions
             };
         }
 
-        internal static bool BoundingBoxIsOutlier(BoundingBoxXYZ bb)
+        internal static bool BoundingBoxIsOutlier(this BoundingBoxXYZ bb)
         {
             if (bb == null)
                 return false;

@@ -10,7 +10,7 @@ namespace ViewSync.Utilities
         /// Returns the open UI view whose id matches the active view id, or null when none of them
         /// does.
         /// </summary>
-        public static UIView GetActiveUIView(ElementId activeViewId, IList<UIView> views)
+        public static UIView GetActiveUIView(this ElementId activeViewId, IList<UIView> views)
         {
             foreach (var view in views)
             {
@@ -23,7 +23,7 @@ namespace ViewSync.Utilities
         }
 
         //Returns true if the view is on the sheet, false if the view is not on the sheet.
-        public static bool ViewIsOnSheet(View view)
+        public static bool ViewIsOnSheet(this View view)
         {
             // A view not placed on any sheet reports "---" for this parameter, so only that value
             // and a missing parameter count as off the sheet.
@@ -39,7 +39,7 @@ namespace ViewSync.Utilities
         /// Only area, floor, ceiling and engineering plans count as handled plan types; every other
         /// view type returns false.
         /// </summary>
-        public static bool IsHandledPlanType(View activeDBView)
+        public static bool IsHandledPlanType(this View activeDBView)
         {
             return activeDBView.ViewType == ViewType.AreaPlan || activeDBView.ViewType == ViewType.FloorPlan || activeDBView.ViewType == ViewType.CeilingPlan || activeDBView.ViewType == ViewType.EngineeringPlan;
         }
