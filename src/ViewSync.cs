@@ -887,7 +887,7 @@ namespace ViewSync
         /// Returns fallbackValue when the resource key is missing or blank in the current culture,
         /// so new buttons show English text until a translation exists.
         /// </summary>
-        private static string GetLocalizedText(string resourceKey, string fallbackValue)
+        internal static string GetLocalizedText(string resourceKey, string fallbackValue)
         {
             string value = UI.ViewSyncResources.ResourceManager.GetString(resourceKey);
             return string.IsNullOrWhiteSpace(value) ? fallbackValue : value;
@@ -938,7 +938,7 @@ namespace ViewSync
         /// Applies one settings object to the whole add-in. Tier restrictions are applied to the
         /// settings first, so every flag copied below already reflects the licence.
         /// </summary>
-        private void SetAppSettings(ViewSyncSettingsStorage appSettings)
+        internal void SetAppSettings(ViewSyncSettingsStorage appSettings)
         {
             Licensing.ViewSyncLicenseService.ApplyRestrictionsForTier(appSettings);
             Syncing = appSettings.SyncOn;

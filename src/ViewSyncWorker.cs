@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using ViewSync.Extensions;
 using ViewSync.Utilities;
+using View = Autodesk.Revit.DB.View;
 using System.Globalization;
 
 namespace ViewSync
