@@ -936,10 +936,11 @@ namespace ViewSync
                              $"Max=({sectionBox.Max.X:F4},{sectionBox.Max.Y:F4},{sectionBox.Max.Z:F4})");
 
             // The section is created from the box, then renamed. A name collision leaves Revit's
-            // default name. The template is cleared after creation.
+            // default name. The requested template replaces any default one; without one the
+            // template is cleared.
             var section = Autodesk.Revit.DB.ViewSection.CreateSection(doc, sectionTypeId, sectionBox);
             RenameView(section, viewName);
-            section.ViewTemplateId = ElementId.InvalidElementId;
+            ApplyTemplate(doc, section, templateName);
 
             // Log what Revit actually created — compare with what we asked for.
             try
@@ -1416,7 +1417,7 @@ namespace ViewSync
             return BuildLive2DSectionBox(_, t, g.NSHalfWidth, g.NSDepth);
         }
 
-        // Section box for the EW section: BasisX = -Y, BasisY = +Z, BasisZ = -X,
+        // Section box for the EW section: BasisX = +Y, BasisY = +Z, BasisZ = +X,
         // a right-handed transform that cuts perpendicular to the X axis.
         // The cut plane is placed at the model's minimum X minus the 10 ft margin.
         private static BoundingBoxXYZ BuildEWSectionBox(SectionGeometry g)
@@ -1426,12 +1427,12 @@ namespace ViewSync
             // around it.
             var _ = g; _.OriginX = g.EWSectionOriginX;
             var t = Transform.Identity;
-            // This basis is also right-handed. (0,−1,0) × (0,0,1) = (−1,0,0), which equals BasisZ.
-            // BasisZ points along −X while the far clip is computed towards +X. Keep the sign of
-            // BasisZ and the depth convention together if either one changes.
-            t.BasisX = XYZ.BasisY.Negate();
+            // This basis is also right-handed. (0,1,0) × (0,0,1) = (1,0,0), which equals BasisZ.
+            // The view looks along +X from the cut plane, and local Z runs towards the model's
+            // max X, where the far clip is computed.
+            t.BasisX = XYZ.BasisY;
             t.BasisY = XYZ.BasisZ;
-            t.BasisZ = XYZ.BasisX.Negate();
+            t.BasisZ = XYZ.BasisX;
             return BuildLive2DSectionBox(_, t, g.EWHalfWidth, g.EWDepth);
         }
 

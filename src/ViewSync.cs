@@ -44,7 +44,7 @@ namespace ViewSync
         private const string ViewSyncDataDirectoryName = "ViewSync";
         private const string ViewSyncLogDirectoryName = "logs";
         private const int ViewSyncRetainedStartupLogCount = 5;
-        private const string ViewSyncHelpWebsiteUrl = "https://www.vendor.example/software/ViewSyncHelp.html";
+        internal const string ViewSyncHelpWebsiteUrl = "https://www.vendor.example/software/ViewSyncHelp.html";
         private const string ViewSyncFallbackPurchaseUrl = "https://store.vendor.example/viewsync-2-0";
 
         // SyncSettings
@@ -725,7 +725,7 @@ namespace ViewSync
             return purchaseData;
         }
 
-        private static string ResolvePurchaseCheckoutUrl()
+        internal static string ResolvePurchaseCheckoutUrl()
         {
             string checkoutUrl = Licensing.ViewSyncLicenseService.CheckoutUrl;
             if (string.IsNullOrWhiteSpace(checkoutUrl))

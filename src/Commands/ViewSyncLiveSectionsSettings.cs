@@ -54,7 +54,8 @@ namespace ViewSync
                     settings.ThreeDLiveZoomLevel = dialog.LiveThreeDLiveZoomLevel;
                     settings.Live3DManuallySetCrop = dialog.Live3DManuallySetCrop;
                     settings.LiveSectionDelay = dialog.liveSectionDelay;
-                    settings.Live2DSectionColorArgb = dialog.Live2DSectionColor.ToArgb();
+                    System.Drawing.Color lineColor = dialog.Live2DSectionColor;
+                    settings.Live2DSectionColorArgb = lineColor.ToArgb();
                     settings.Live2DSectionLineWeight = dialog.Live2DSectionLineWeight;
 
                     // SetAppSettings clears any pending start, so the switched modes are started

@@ -70,7 +70,10 @@ namespace LicenseServer
                 }
                 catch (Exception exception)
                 {
+                    // Aborting drops the connection, so the caller fails at once instead of
+                    // waiting for its timeout.
                     Console.Error.WriteLine("License server stand-in: " + exception.Message);
+                    context.Response.Abort();
                 }
             }
         }
