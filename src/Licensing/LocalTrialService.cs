@@ -11,8 +11,8 @@ namespace Solletro.Licensing
         /// Reads the user's first-run record, writing it on the first call, and returns the trial
         /// status now. The record is
         /// %LOCALAPPDATA%\{CompanyName}\{ApplicationName}\{LocalTrialStorageScope}.trial. A record
-        /// that cannot be read or written gives no trial at all, so an unwritable folder cannot
-        /// start a fresh trial on every run.
+        /// that cannot be read or written gives no trial at all, so an unwritable folder or an
+        /// altered record cannot start a fresh trial.
         /// </summary>
         public static LocalTrialStatus LoadOrCreateStatus(SolletroLicenseManagerOptions options)
         {
@@ -28,14 +28,19 @@ namespace Solletro.Licensing
                     options.ApplicationName ?? string.Empty,
                     options.LocalTrialStorageScope + ".trial");
                 DateTime nowUtc = DateTime.UtcNow;
+                DateTime firstRunUtc = nowUtc;
 
-                if (!File.Exists(recordPath) ||
-                    !DateTime.TryParse(File.ReadAllText(recordPath).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime firstRunUtc))
+                if (!File.Exists(recordPath))
                 {
-                    firstRunUtc = nowUtc;
                     Directory.CreateDirectory(Path.GetDirectoryName(recordPath));
                     File.WriteAllText(recordPath, firstRunUtc.ToString("o", CultureInfo.InvariantCulture));
                     logger.Normal("[ViewSync][Licensing] Local trial first run recorded in " + recordPath);
+                }
+                else if (!DateTime.TryParse(File.ReadAllText(recordPath).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out firstRunUtc))
+                {
+                    // An altered record must not start the trial again.
+                    logger.Error("[ViewSync][Licensing] The local trial record in " + recordPath + " is unreadable; no trial is granted.");
+                    return LocalTrialStatus.Disabled;
                 }
 
                 return BuildStatusSnapshot(firstRunUtc.ToUniversalTime(), options.LocalTrialDurationDays, nowUtc);
