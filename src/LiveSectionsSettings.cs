@@ -91,7 +91,7 @@ namespace ViewSync
         /// <summary>
         /// A missing, empty or whitespace-only resource falls back to the given text.
         /// </summary>
-        private static string UiText(string resourceKey, string fallbackValue)
+        internal static string UiText(string resourceKey, string fallbackValue)
         {
             string text = ViewSyncResources.ResourceManager.GetString(resourceKey);
             return string.IsNullOrWhiteSpace(text) ? fallbackValue : text;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using ViewSync.UI;
 
 namespace ViewSync
 {
@@ -32,7 +31,7 @@ namespace ViewSync
 
             SuspendLayout();
 
-            Text = UiText("SyncSettings_Title", "Sync Settings");
+            Text = LiveSectionsSettings.UiText("SyncSettings_Title", "Sync Settings");
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = false;
@@ -60,19 +59,19 @@ namespace ViewSync
             var delayGroup = new GroupBox
             {
                 Name = "grpDelay",
-                Text = UiText("SyncSettings_GroupDelay", "Sync Delay"),
+                Text = LiveSectionsSettings.UiText("SyncSettings_GroupDelay", "Sync Delay"),
                 Location = new Point(12, delayTop),
                 Size = new Size(336, 90)
             };
             delayGroup.Controls.Add(new Label
             {
-                Text = UiText("SyncSettings_LabelFasterSync", "Faster Sync"),
+                Text = LiveSectionsSettings.UiText("SyncSettings_LabelFasterSync", "Faster Sync"),
                 AutoSize = true,
                 Location = new Point(10, 22)
             });
             delayGroup.Controls.Add(new Label
             {
-                Text = UiText("SyncSettings_LabelBetterPerformance", "Better Model Performance"),
+                Text = LiveSectionsSettings.UiText("SyncSettings_LabelBetterPerformance", "Better Model Performance"),
                 AutoSize = true,
                 Location = new Point(170, 22)
             });
@@ -94,7 +93,7 @@ namespace ViewSync
             var okButton = new Button
             {
                 Name = "btnOK",
-                Text = UiText("SyncSettings_ButtonOk", "OK"),
+                Text = LiveSectionsSettings.UiText("SyncSettings_ButtonOk", "OK"),
                 Location = new Point(192, buttonTop),
                 Size = new Size(75, 25)
             };
@@ -102,7 +101,7 @@ namespace ViewSync
             var cancelButton = new Button
             {
                 Name = "btnCancel",
-                Text = UiText("SyncSettings_ButtonCancel", "Cancel"),
+                Text = LiveSectionsSettings.UiText("SyncSettings_ButtonCancel", "Cancel"),
                 Location = new Point(273, buttonTop),
                 Size = new Size(75, 25),
                 DialogResult = DialogResult.Cancel
@@ -116,21 +115,12 @@ namespace ViewSync
             ResumeLayout(false);
         }
 
-        /// <summary>
-        /// A missing, empty or whitespace-only resource falls back to the given text.
-        /// </summary>
-        private static string UiText(string resourceKey, string fallbackValue)
-        {
-            string text = ViewSyncResources.ResourceManager.GetString(resourceKey);
-            return string.IsNullOrWhiteSpace(text) ? fallbackValue : text;
-        }
-
         private void AddSettingBox(string name, string resourceKey, string fallbackText, bool value, Action<bool> apply, bool allowed)
         {
             var box = new CheckBox
             {
                 Name = name,
-                Text = UiText(resourceKey, fallbackText),
+                Text = LiveSectionsSettings.UiText(resourceKey, fallbackText),
                 Checked = allowed && value,
                 Enabled = allowed,
                 AutoSize = true,
