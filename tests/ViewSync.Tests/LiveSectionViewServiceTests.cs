@@ -50,15 +50,19 @@ namespace ViewSync.Tests
         public void Live2DSectionsAreCreatedFromTheModelBoundsAndThePlanRange()
         {
             Document doc = NewModel(out ViewPlan plan, out _);
+            var template = doc.AddElement(new ViewSection("Live NS", Box(0, 0, 0, 1, 1, 1)) { IsTemplate = true });
 
             // As RunPendingLive2DCreateStep: the old section is deleted, then the section is ensured under the
             // plan's name (what ResolvePlanContextViewName gives for a plan; it names class ViewSync, so not here).
             DeleteLive2DSection(doc, NS);
-            ViewSection ns = EnsureLive2DSectionExists(doc, NS, "", TopZ, BottomZ, plan.Name);
+            ViewSection ns = EnsureLive2DSectionExists(doc, NS, "Live NS", TopZ, BottomZ, plan.Name);
             ViewSection ew = EnsureLive2DSectionExists(doc, EW, "", TopZ, BottomZ, plan.Name);
 
             Assert.Equal($"Work_2D_{User}_NS_Level 1", ns.Name);
             Assert.Equal($"Work_2D_{User}_EW_Level 1", ew.Name);
+            // The chosen template reaches the new section; without one it has none.
+            Assert.Equal(template.Id, ns.ViewTemplateId);
+            Assert.Equal(ElementId.InvalidElementId, ew.ViewTemplateId);
             // NS: cut plane at model min Y - 10 = -10, centred on model X 50, base at plan bottom - 10.
             AssertPoint(50, -10, -10, ns.Origin);
             // Local X +-55 (half the width 100, x 1.1); local Y 0..24 (plan height 4 + 2 x 10), so world Z -10..14;
