@@ -1,5 +1,5 @@
-// Stand-in for the Revit host's API (assembly RevitAPIUI): written for the ViewSync add-in's build and
-// tests from the add-in's own calls. The add-in's view of the host at startup: ribbon tabs, panels and
+// Stand-in for the Revit host's API (assembly RevitAPIUI): written for the ViewSync add-in's build, tests
+// and host example from their own calls. The add-in's view of the host at startup: ribbon tabs, panels and
 // buttons (kept in memory, drawn nowhere), and the application events.
 using System;
 using System.Collections.Generic;
@@ -195,6 +195,8 @@ namespace Autodesk.Revit.UI
             items.Add(button);
             return button;
         }
+
+        public IList<PushButton> GetItems() => items.ToList();
     }
 
     public class RibbonPanel
@@ -209,6 +211,8 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
 
         public RibbonItem AddItem(RibbonItemData itemData) => Add(itemData);
+
+        public IList<RibbonItem> GetItems() => items.ToList();
 
         /// <summary>
         /// Returns the items in the order given.
