@@ -331,15 +331,18 @@ namespace ViewSync
                 TrySnapshotLive3DViewState(existing, out preservedOrientation, out preservedSectionBox);
 
                 // A failed delete is logged and the method carries on. The new view may then
-                // collide by name, and RenameView silently keeps the name Revit gave it.
+                // collide by name, and RenameView silently keeps the name Revit gave it. The name
+                // and id are read first, since a deleted view can no longer give them.
+                string existingName = existing.Name;
+                ElementId existingId = existing.Id;
                 try
                 {
-                    doc.Delete(existing.Id);
-                    ViewSyncLog.Info($"[ViewSync][LiveSection] Deleted existing 3D section '{existing.Name}' (Id={existing.Id}) for recreate.");
+                    doc.Delete(existingId);
+                    ViewSyncLog.Info($"[ViewSync][LiveSection] Deleted existing 3D section '{existingName}' (Id={existingId}) for recreate.");
                 }
                 catch (Exception deleteEx)
                 {
-                    ViewSyncLog.Info($"[ViewSync][LiveSection] Could not delete existing 3D section '{existing.Name}' during recreate: {deleteEx.Message}");
+                    ViewSyncLog.Info($"[ViewSync][LiveSection] Could not delete existing 3D section '{existingName}' during recreate: {deleteEx.Message}");
                 }
             }
 

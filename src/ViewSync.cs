@@ -812,7 +812,7 @@ namespace ViewSync
             {
                 ViewSyncSettingsStorage appSettings = new ViewSyncSettingsStorage();
                 appSettings.LoadAppSettings(userAppDataPath, args.PreviousActiveView.Document.PathName);
-                if (!appSettings.SaveAppSettings(userAppDataPath, false, args.Document.PathName))
+                if (!appSettings.SaveAppSettings(userAppDataPath, false, args.PreviousActiveView.Document.PathName))
                     throw new Exception();
 
                 // A new storage object is used for the incoming document so that no values carry

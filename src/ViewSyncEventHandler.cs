@@ -295,7 +295,7 @@ namespace ViewSync
                             bool renamedThisUpdate = false;
                             try
                             {
-                                Transaction moveT = new(doc, "ViewSync SyncSectionView");
+                                using Transaction moveT = new(doc, "ViewSync SyncSectionView");
                                 if (moveT.Start() != TransactionStatus.Started)
                                     throw new Exception("Failed to start SyncSectionView transaction.");
 
@@ -313,7 +313,9 @@ namespace ViewSync
                                 {
                                     BoundingBoxXYZ newCropBox = new()
                                     {
-                                        Transform = currentCropBox.Transform,
+                                        // The transform is read after the move, so the crop keeps the
+                                        // section at its new position.
+                                        Transform = LiveSectionView.CropBox.Transform,
                                         // Min/Max here are in the crop box local coordinate system.
                                         // Local Y corresponds to the section up axis, so it is clipped to
                                         // the adjusted plan Z range. Local X corresponds to the
@@ -527,7 +529,7 @@ namespace ViewSync
 
                             try
                             {
-                                Transaction boxTransaction = new(app.ActiveUIDocument.Document, "ViewSync Sync3DSectionBox");
+                                using Transaction boxTransaction = new(app.ActiveUIDocument.Document, "ViewSync Sync3DSectionBox");
                                 if (boxTransaction.Start() != TransactionStatus.Started)
                                     throw new Exception("Live Sync unable to start transaction");
                                 v.SetSectionBox(boundingBox);
@@ -615,12 +617,13 @@ namespace ViewSync
         }
 
         /// <summary>
-        /// Linear scan of every section head; the first one whose SECTION_VIEW matches is taken.
+        /// Linear scan of every placed section head (their types have no SECTION_VIEW); the first one
+        /// whose SECTION_VIEW matches is taken.
         /// </summary>
         private ElementId GetSectionMarkIdForSectionView(Document revitDoc, ElementId SectionViewId)
         {
             var filteredElements = new FilteredElementCollector(revitDoc);
-            filteredElements.OfCategory(BuiltInCategory.OST_SectionHeads);
+            filteredElements.OfCategory(BuiltInCategory.OST_SectionHeads).WhereElementIsNotElementType();
 
             foreach (var element in filteredElements.ToElements())
             {

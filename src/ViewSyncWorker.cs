@@ -855,7 +855,13 @@ namespace ViewSync
                           $"Eye=({newEyeX:F2}, {newEyeY:F2}, {newEyeZ:F2}) " +
                           $"Forward={FormatPoint(lockState.LockedForwardDirection)}");
 
-                target3DView.SetOrientation(newOrientation);
+                // A view's orientation is changed only inside a transaction.
+                using (Transaction t = new Transaction(target3DView.Document, "ViewSync: Sync 3D Camera"))
+                {
+                    t.Start();
+                    target3DView.SetOrientation(newOrientation);
+                    t.Commit();
+                }
                 TraceSync($"Applied camera lock to {FormatViewIdentity(target3DView)}: " +
                           $"NewOrientation={FormatOrientation(newOrientation)}");
             }
@@ -1370,7 +1376,9 @@ namespace ViewSync
             {
                 // Active view changed (e.g. user clicked into a different view): refresh trackers
                 // so we do not fire bogus pan-detected syncs on the first idle cycle after switch.
+                // A pan still settling in the previous view is dropped, or it would sync from this one.
                 _lastActiveViewId = currentActiveViewId;
+                _pendingSyncRequest = false;
 
                 // Refresh the fixed guide crosshair as soon as a different plan becomes active.
                 RefreshLive2DGuideCrosshairIfNeeded(
@@ -1743,9 +1751,15 @@ namespace ViewSync
                                 continue;
                             }
 
-                            // Orientation is copied before the zoom rectangle is applied, so the
-                            // rectangle is fitted in the source's orientation.
-                            targetView3D.SetOrientation(sourceView3D.GetOrientation());
+                            // Orientation is copied (a change made only inside a transaction) before
+                            // the zoom rectangle is applied, so the rectangle is fitted in the
+                            // source's orientation.
+                            using (Transaction t = new Transaction(doc, "ViewSync: Sync 3D Orientation"))
+                            {
+                                t.Start();
+                                targetView3D.SetOrientation(sourceView3D.GetOrientation());
+                                t.Commit();
+                            }
                             view.ZoomAndCenterRectangle(currentZoomCorners[0], currentZoomCorners[1]);
 
                             if (isSyncDiagnosticsEnabled)
@@ -2326,19 +2340,18 @@ namespace ViewSync
                     targetViewName = activeInnerView.Name;
 
                     // On an elevation source, only a section named exactly "ViewSyncSection"
-                    // follows. Its Z range uses planBottomZ and planTopZ, which hold their
-                    // defaults of 0 and 10 here, because the source is not a plan.
+                    // follows. Its Z range is the elevation's own, from the zoom corners.
                     if (activeInnerView.ViewType == ViewType.Section && activeInnerView.Id != activeView.Id && targetViewName == "ViewSyncSection")
                     {
-                        XYZ upperLeft = new XYZ(currentZoomCorners[0].X, currentZoomCorners[0].Y, planBottomZ);
-                        XYZ bottomRight = new XYZ(currentZoomCorners[1].X, currentZoomCorners[1].Y, planTopZ);
+                        XYZ upperLeft = currentZoomCorners[0];
+                        XYZ bottomRight = currentZoomCorners[1];
                         view.ZoomAndCenterRectangle(upperLeft, bottomRight);
 
                         if (isSyncDiagnosticsEnabled)
                         {
                             TraceSync($"Elevation->Section sync target={FormatViewIdentity(activeInnerView)} " +
                                       $"SourceRect={FormatRectangle(currentZoomCorners)}, " +
-                                      $"DepthZ={planBottomZ:F4}, TopZ={planTopZ:F4}, " +
+                                      $"DepthZ={upperLeft.Z:F4}, TopZ={bottomRight.Z:F4}, " +
                                       $"AppliedRect=[{FormatPoint(upperLeft)} -> {FormatPoint(bottomRight)}]");
                         }
                     }

@@ -100,7 +100,7 @@ namespace ViewSync.ViewGeometry
             {
                 type = ViewSync_ViewType.EW;
             }
-            else if (Name.Contains("Level") && View.ViewType == ViewType.FloorPlan || View.ViewType == ViewType.CeilingPlan)
+            else if (Name.Contains("Level") && (View.ViewType == ViewType.FloorPlan || View.ViewType == ViewType.CeilingPlan))
             {
                 type = ViewSync_ViewType.Level;
             }

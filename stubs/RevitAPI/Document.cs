@@ -63,6 +63,7 @@ namespace Autodesk.Revit.DB
         {
             if (!elements.Remove(element.Id.Value))
                 return;
+            element.IsDeleted = true;
             deleted.Add(element.Id);
             foreach (Element dependent in elements.Values.Where(e => e.DependsOn(element)).ToList())
                 Remove(dependent, deleted);

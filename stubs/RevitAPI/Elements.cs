@@ -117,6 +117,11 @@ namespace Autodesk.Revit.DB
         public virtual string Name { get; set; } = string.Empty;
 
         /// <summary>
+        /// Set when the document deletes it; a deleted view's name can no longer be read.
+        /// </summary>
+        internal bool IsDeleted { get; set; }
+
+        /// <summary>
         /// The view a view-specific element (a detail line) is drawn in; invalid for model elements.
         /// </summary>
         public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;

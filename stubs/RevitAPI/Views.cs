@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
 
         public override string Name
         {
-            get => name;
+            get => IsDeleted ? throw new InvalidOperationException("The view has been deleted.") : name;
             set
             {
                 if (string.IsNullOrWhiteSpace(value))
