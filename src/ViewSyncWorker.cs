@@ -275,8 +275,8 @@ namespace ViewSync
 
             // Z is taken as the midpoint of the two corner Zs, so the center sits in the plan's
             // own cut plane.
-            double viewOriginalDistanceZ = (activeViewRectangle[0].Z + activeViewRectangle[1].Z) / 2.0;
-            XYZ activeViewCenter = GetZoomCenter(activeViewRectangle, viewOriginalDistanceZ);
+            double centerZ = (activeViewRectangle[0].Z + activeViewRectangle[1].Z) / 2.0;
+            XYZ activeViewCenter = GetZoomCenter(activeViewRectangle, centerZ);
 
             try
             {
@@ -757,28 +757,28 @@ namespace ViewSync
 
             // These are full widths until the lock is built. There they are halved, so a 40 × 20
             // plan stores half extents 20 and 10.
-            double locked3DHalfWidth = lockedPlanWidth;
-            double locked3DHalfHeight = lockedPlanHeight;
+            double locked3DWidth = lockedPlanWidth;
+            double locked3DHeight = lockedPlanHeight;
 
             TraceSync($"3D reference for {FormatViewIdentity(target3DView)}: " +
                       $"EyeZ={sourceOrientation.EyePosition.Z:F4}, Existing3DCenter={FormatPoint(currentCenter)}, " +
                       $"Locked3DCenter={FormatPoint(lockedCenter)}, " +
-                      $"Initial3DWidth={locked3DHalfWidth:F4}, Initial3DHeight={locked3DHalfHeight:F4}");
+                      $"Initial3DWidth={locked3DWidth:F4}, Initial3DHeight={locked3DHeight:F4}");
 
             if (isLocked)
             {
-                locked3DHalfWidth = lockedPlanWidth;
-                locked3DHalfHeight = lockedPlanHeight;
+                locked3DWidth = lockedPlanWidth;
+                locked3DHeight = lockedPlanHeight;
                 TraceSync($"Locked-view initialization for {FormatViewIdentity(target3DView)}: " +
                           $"3D extents calibrated to plan dimensions " +
-                          $"Width={locked3DHalfWidth:F4}, Height={locked3DHalfHeight:F4}.");
+                          $"Width={locked3DWidth:F4}, Height={locked3DHeight:F4}.");
             }
 
-            if (locked3DHalfWidth < Epsilon)
-                locked3DHalfWidth = 2.0;
+            if (locked3DWidth < Epsilon)
+                locked3DWidth = 2.0;
 
-            if (locked3DHalfHeight < Epsilon)
-                locked3DHalfHeight = 2.0;
+            if (locked3DHeight < Epsilon)
+                locked3DHeight = 2.0;
 
             // Eye Z, forward and up are taken from the target view once and then held fixed, so
             // plan syncs move the camera only in XY.
@@ -793,8 +793,8 @@ namespace ViewSync
                 LockedPlanWidth = lockedPlanWidth,
                 LockedPlanHeight = lockedPlanHeight,
                 Locked3DCenter = lockedCenter,
-                Locked3DHalfWidth = locked3DHalfWidth / 2.0,
-                Locked3DHalfHeight = locked3DHalfHeight / 2.0,
+                Locked3DHalfWidth = locked3DWidth / 2.0,
+                Locked3DHalfHeight = locked3DHeight / 2.0,
                 LockedPlanElevationBase = planElevationBase
             };
 
@@ -1304,18 +1304,17 @@ namespace ViewSync
             if (ViewSync.PendingRestoreViewId != null &&
                 ViewSync.PendingRestoreViewId != ElementId.InvalidElementId)
             {
-                var restoreApp = uiApp;
-                if (restoreApp?.ActiveUIDocument != null)
+                if (uiApp?.ActiveUIDocument != null)
                 {
                     ElementId restoreId = ViewSync.PendingRestoreViewId;
                     ViewSync.PendingRestoreViewId = ElementId.InvalidElementId;
                     try
                     {
-                        var restoreView = restoreApp.ActiveUIDocument.Document.GetElement(restoreId) as View;
+                        var restoreView = uiApp.ActiveUIDocument.Document.GetElement(restoreId) as View;
                         if (restoreView != null)
                         {
                             ViewSyncLog.Info($"[ViewSync][Worker] Restoring pending view '{restoreView.Name}' (Id={restoreId}).");
-                            restoreApp.ActiveUIDocument.RequestViewChange(restoreView);
+                            uiApp.ActiveUIDocument.RequestViewChange(restoreView);
                             // The sync is skipped for this cycle because the active view is about
                             // to change.
                             return;
@@ -1364,7 +1363,7 @@ namespace ViewSync
             UpdatePlanZoomCornerCache(uiApp.ActiveUIDocument.ActiveView, currentZoomCorners);
 
             // Keep a copy of the last known zoom corners before mutating trackers.
-            IList<XYZ> rectangleCoordinatesOriginal = new List<XYZ> { ViewSync.OldZoomCorners[0], ViewSync.OldZoomCorners[1] };
+            IList<XYZ> previousZoomCorners = new List<XYZ> { ViewSync.OldZoomCorners[0], ViewSync.OldZoomCorners[1] };
 
             int currentActiveViewId = GetElementIdAsInt(uiApp.ActiveUIDocument.ActiveView.Id);
             bool isActivePlanSyncCandidate = uiApp.ActiveUIDocument.ActiveView.IsHandledPlanType();
@@ -1455,7 +1454,7 @@ namespace ViewSync
                 // Motion is confirmed against the pre-cycle copy, not OldZoomCorners. If the
                 // post-refresh corners equal the old baseline, the change came only from the
                 // refresh, and the cycle is ignored.
-                bool isActualMotion = !rectangleCoordinatesOriginal.CornersMatch(currentZoomCorners);
+                bool isActualMotion = !previousZoomCorners.CornersMatch(currentZoomCorners);
 
                 // The baseline is advanced before debouncing, so the next idle call sees no motion
                 // unless the user keeps panning.
@@ -1481,10 +1480,10 @@ namespace ViewSync
 
                     if (isSyncDiagnosticsEnabled)
                     {
-                        XYZ oldCenter = GetZoomCenter(rectangleCoordinatesOriginal, 0.0);
+                        XYZ oldCenter = GetZoomCenter(previousZoomCorners, 0.0);
                         XYZ newCenter = GetZoomCenter(currentZoomCorners, 0.0);
                         TraceSync($"Motion detected for {FormatViewIdentity(uiApp.ActiveUIDocument.ActiveView)} — " +
-                                  $"PrevRect={FormatRectangle(rectangleCoordinatesOriginal)} NewRect={FormatRectangle(currentZoomCorners)} " +
+                                  $"PrevRect={FormatRectangle(previousZoomCorners)} NewRect={FormatRectangle(currentZoomCorners)} " +
                                   $"PrevCenter={FormatPoint(oldCenter)} NewCenter={FormatPoint(newCenter)} " +
                                   $"CenterDelta=({(newCenter.X - oldCenter.X):F4}, {(newCenter.Y - oldCenter.Y):F4}) " +
                                   $"Debouncing for {panDebounceDelayMs:F0} ms (Configured={configuredSyncDelayMs:F0} ms, Minimum={MinimumInteractionSettleMilliseconds:F0} ms).");
@@ -1495,7 +1494,7 @@ namespace ViewSync
 
                 if (isSyncDiagnosticsEnabled)
                 {
-                    XYZ oldCenter = GetZoomCenter(rectangleCoordinatesOriginal, 0.0);
+                    XYZ oldCenter = GetZoomCenter(previousZoomCorners, 0.0);
                     XYZ newCenter = GetZoomCenter(currentZoomCorners, 0.0);
                     TraceSync($"Sync cycle source={FormatViewIdentity(uiApp.ActiveUIDocument.ActiveView)} " +
                               $"ActiveRect={FormatRectangle(currentZoomCorners)} OpenUIViewCount={uiApp.ActiveUIDocument.GetOpenUIViews().Count} " +
@@ -1506,10 +1505,10 @@ namespace ViewSync
                               $"DoNotSyncViewsOnSheets={ViewSync.DoNotSyncViewsOnSheets}, MaintainPlanViewZValue={ViewSync.MaintainPlanViewZValue}, " +
                               $"DoNotChange3DVerticalExtents={ViewSync.DoNotChange3DVerticalExtents}");
                     TraceSync($"Source view pan/zoom detected for {FormatViewIdentity(uiApp.ActiveUIDocument.ActiveView)} " +
-                              $"PrevRect={FormatRectangle(rectangleCoordinatesOriginal)} NewRect={FormatRectangle(currentZoomCorners)} " +
+                              $"PrevRect={FormatRectangle(previousZoomCorners)} NewRect={FormatRectangle(currentZoomCorners)} " +
                               $"PrevCenter={FormatPoint(oldCenter)} NewCenter={FormatPoint(newCenter)} " +
                               $"CenterDelta=({(newCenter.X - oldCenter.X):F4}, {(newCenter.Y - oldCenter.Y):F4}, {(newCenter.Z - oldCenter.Z):F4}) " +
-                              $"PrevSize=({GetZoomWidth(rectangleCoordinatesOriginal):F4}, {GetZoomHeight(rectangleCoordinatesOriginal):F4}) " +
+                              $"PrevSize=({GetZoomWidth(previousZoomCorners):F4}, {GetZoomHeight(previousZoomCorners):F4}) " +
                               $"NewSize=({GetZoomWidth(currentZoomCorners):F4}, {GetZoomHeight(currentZoomCorners):F4})");
                 }
             }
@@ -1556,10 +1555,9 @@ namespace ViewSync
             }
 
             // Raise section creation/sync event only for qualifying plan-like views.
-            bool isSectionSyncApplicableView = isActivePlanSyncCandidate;
             // Live section work is raised only from plan-like views, unless CmdLiveSync is set or
             // a forced sync is running.
-            bool allowLive3DSectionSync = isSectionSyncApplicableView || ViewSync.CmdLiveSync || isForcedLive3DSync;
+            bool allowLive3DSectionSync = isActivePlanSyncCandidate || ViewSync.CmdLiveSync || isForcedLive3DSync;
             if ((ViewSync.Live3DSectionBox || ViewSync.Live2DSection) && allowLive3DSectionSync)
             {
                 // SectionCount restarts at 0 for each raised live-section pass.
@@ -1604,7 +1602,6 @@ namespace ViewSync
                 TraceSync("Sync operations executing.");
             }
 
-            ElementId zoomFrameViewId = null;
             IList<UIView> uiViews = null;
             Document doc = uiApp.ActiveUIDocument.Document;
             View activeView = uiApp.ActiveUIDocument.ActiveView;
@@ -1615,7 +1612,6 @@ namespace ViewSync
             double planTopZ = 10;
             double planBottomZ = 0;
 
-            zoomFrameViewId = activeView.Id;
             uiViews = uiApp.ActiveUIDocument.GetOpenUIViews();
             activeView = uiApp.ActiveUIDocument.ActiveView;
             // The larger of the visible width and height serves as the plan view width. It sets
@@ -1707,23 +1703,23 @@ namespace ViewSync
                 {
                     foreach (UIView view in uiViews)
                     {
-                        View activeInnerView = doc.GetElement(view.ViewId) as View;
+                        View targetView = doc.GetElement(view.ViewId) as View;
 
-                        // activeInnerView is dereferenced without a null check, so every open
+                        // targetView is dereferenced without a null check, so every open
                         // UIView is assumed to resolve to a View.
-                        if (ViewSync.DoNotSyncViewsOnSheets && activeInnerView.ViewIsOnSheet())
+                        if (ViewSync.DoNotSyncViewsOnSheets && targetView.ViewIsOnSheet())
                         {
                             if (isSyncDiagnosticsEnabled)
                             {
-                                TraceSync($"Skipping 3D target on sheet: {FormatViewIdentity(activeInnerView)}");
+                                TraceSync($"Skipping 3D target on sheet: {FormatViewIdentity(targetView)}");
                             }
 
                             continue;
                         }
 
-                        if (activeInnerView.ViewType == ViewType.ThreeD && activeInnerView.Id != activeView.Id)
+                        if (targetView.ViewType == ViewType.ThreeD && targetView.Id != activeView.Id)
                         {
-                            View3D targetView3D = activeInnerView as View3D;
+                            View3D targetView3D = targetView as View3D;
                             // Perspective targets are skipped.
                             if (targetView3D.IsPerspective)
                             {
@@ -1821,12 +1817,12 @@ namespace ViewSync
                             double traceSourceSpanX = Math.Abs(currentZoomCorners[1].X - currentZoomCorners[0].X);
                             double traceSourceSpanY = Math.Abs(currentZoomCorners[1].Y - currentZoomCorners[0].Y);
                             double traceSourceArea = traceSourceSpanX * traceSourceSpanY;
-                            double traceHiddenArea = traceVisibleBoundsWidth * traceVisibleBoundsHeight;
+                            double traceBoundsArea = traceVisibleBoundsWidth * traceVisibleBoundsHeight;
                             traceSourceCoverageX = SafeDivide(traceSourceSpanX, traceVisibleBoundsWidth);
                             traceSourceCoverageY = SafeDivide(traceSourceSpanY, traceVisibleBoundsHeight);
                             // Coverage is the visible span divided by the model bounds span. NaN,
                             // logged as "n/a", appears when the bounds have zero width or height.
-                            traceSourceCoverageArea = SafeDivide(traceSourceArea, traceHiddenArea);
+                            traceSourceCoverageArea = SafeDivide(traceSourceArea, traceBoundsArea);
                             XYZ traceSourceCenter = GetZoomCenter(currentZoomCorners, 0.0);
                             traceSourceCenterNormalized = GetNormalizedCenterInBounds(
                                 traceSourceCenter,
@@ -1853,14 +1849,14 @@ namespace ViewSync
 
                     foreach (UIView view in uiViews)
                     {
-                        View activeInnerView = doc.GetElement(view.ViewId) as View;
+                        View targetView = doc.GetElement(view.ViewId) as View;
 
                         // Elevation and section targets follow a plan only when arrangement is on
                         // and one of those plan-driven modes is enabled.
                         bool maintainTargetPlanZ = ViewSync.ArrangeViews && (ViewSync.SyncingElevationsWithPlan || ViewSync.Syncing3DWithPlan);
 
-                        if ((activeInnerView.ViewType == ViewType.FloorPlan || activeInnerView.ViewType == ViewType.EngineeringPlan) &&
-                            activeInnerView.Id != activeView.Id &&
+                        if ((targetView.ViewType == ViewType.FloorPlan || targetView.ViewType == ViewType.EngineeringPlan) &&
+                            targetView.Id != activeView.Id &&
                             ViewSync.SyncingPlanViews &&
                             ViewSync.ArrangeViews)
                         {
@@ -1876,7 +1872,7 @@ namespace ViewSync
 
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Plan->Plan sync (MaintainZ) target={FormatViewIdentity(activeInnerView)} " +
+                                    TraceSync($"Plan->Plan sync (MaintainZ) target={FormatViewIdentity(targetView)} " +
                                               $"TargetOriginalRect={FormatRectangle(targetOriginalCorners)} AppliedRect={FormatRectangle(preservedCorners)}");
                                 }
                             }
@@ -1886,14 +1882,14 @@ namespace ViewSync
 
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Plan->Plan sync target={FormatViewIdentity(activeInnerView)} " +
+                                    TraceSync($"Plan->Plan sync target={FormatViewIdentity(targetView)} " +
                                               $"AppliedRect={FormatRectangle(currentZoomCorners)}");
                                 }
                             }
                         }
 
-                        if ((activeInnerView.ViewType == ViewType.CeilingPlan || activeInnerView.ViewType == ViewType.AreaPlan) &&
-                            activeInnerView.Id != activeView.Id &&
+                        if ((targetView.ViewType == ViewType.CeilingPlan || targetView.ViewType == ViewType.AreaPlan) &&
+                            targetView.Id != activeView.Id &&
                             ViewSync.SyncingPlanViews &&
                             ViewSync.ArrangeViews)
                         {
@@ -1906,7 +1902,7 @@ namespace ViewSync
 
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Plan->Ceiling/Area sync (MaintainZ) target={FormatViewIdentity(activeInnerView)} " +
+                                    TraceSync($"Plan->Ceiling/Area sync (MaintainZ) target={FormatViewIdentity(targetView)} " +
                                               $"TargetOriginalRect={FormatRectangle(targetOriginalCorners)} AppliedRect={FormatRectangle(preservedCorners)}");
                                 }
                             }
@@ -1916,13 +1912,13 @@ namespace ViewSync
 
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Plan->Ceiling/Area sync target={FormatViewIdentity(activeInnerView)} " +
+                                    TraceSync($"Plan->Ceiling/Area sync target={FormatViewIdentity(targetView)} " +
                                               $"AppliedRect={FormatRectangle(currentZoomCorners)}");
                                 }
                             }
                         }
 
-                        if (activeInnerView.ViewType == ViewType.Elevation && activeInnerView.Id != activeView.Id && maintainTargetPlanZ)
+                        if (targetView.ViewType == ViewType.Elevation && targetView.Id != activeView.Id && maintainTargetPlanZ)
                         {
                             // Elevation follows the plan's horizontal extent within the plan-derived Z range.
                             XYZ elevUpperLeft = new XYZ(currentZoomCorners[0].X, currentZoomCorners[0].Y, nBaseMax);
@@ -1932,34 +1928,34 @@ namespace ViewSync
 
                             if (isSyncDiagnosticsEnabled)
                             {
-                                TraceSync($"Plan->Elevation sync target={FormatViewIdentity(activeInnerView)} " +
+                                TraceSync($"Plan->Elevation sync target={FormatViewIdentity(targetView)} " +
                                           $"AppliedRect=[{FormatPoint(elevUpperLeft)} -> {FormatPoint(elevBottomRight)}]");
                             }
                         }
 
                         // Live 3D targets are recognized only by a view name that matches the
                         // current user's live 3D section name.
-                        bool isLive3DTargetView = ViewSync.Live3DSectionBox && LiveSectionViewService.IsCurrentUserLive3DSectionName(activeInnerView.Name);
+                        bool isLive3DTargetView = ViewSync.Live3DSectionBox && LiveSectionViewService.IsCurrentUserLive3DSectionName(targetView.Name);
                         bool isLive3DZoomFit = isLive3DTargetView && ViewSync.Live3DLiveZoomFit;
                         double live3DZoomLevelScale = isLive3DTargetView ? GetLive3DZoomLevelScale(ViewSync.Live3DLiveZoomLevel) : 1.0;
                         bool isLive3DZoomLockActive = isLive3DTargetView && ViewSync.Live3DZoomLock;
 
-                        if (activeInnerView.ViewType == ViewType.ThreeD &&
-                            activeInnerView.Id != activeView.Id &&
+                        if (targetView.ViewType == ViewType.ThreeD &&
+                            targetView.Id != activeView.Id &&
                             (ViewSync.Syncing3DWithPlan || isLive3DTargetView))
                         {
                             // Skip 3D views that reside on a sheet if the adopter has that option on
-                            if (ViewSync.DoNotSyncViewsOnSheets && activeInnerView.ViewIsOnSheet())
+                            if (ViewSync.DoNotSyncViewsOnSheets && targetView.ViewIsOnSheet())
                             {
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Skipping plan->3D target on sheet: {FormatViewIdentity(activeInnerView)}");
+                                    TraceSync($"Skipping plan->3D target on sheet: {FormatViewIdentity(targetView)}");
                                 }
 
                                 continue;
                             }
 
-                            View3D target3D = activeInnerView as View3D;
+                            View3D target3D = targetView as View3D;
                             if (target3D == null)
                                 continue;
 
@@ -2095,7 +2091,7 @@ namespace ViewSync
 
                             if (isSyncDiagnosticsEnabled)
                             {
-                                TraceSync($"Plan delta for target {FormatViewIdentity(activeInnerView)}: " +
+                                TraceSync($"Plan delta for target {FormatViewIdentity(targetView)}: " +
                                           $"CurrentCenter={FormatPoint(planCenter)}, BaseCenter={FormatPoint(cameraLockState.LockedPlanCenter)}, " +
                                           $"PanDelta=({centerDeltaX:F4}, {centerDeltaY:F4}), " +
                                           $"RawScaleX={rawScaleX:F6} => NormScaleX={scaleX:F6}, " +
@@ -2111,12 +2107,12 @@ namespace ViewSync
                             double target3DCenterX = cameraLockState.Locked3DCenter.X + centerDeltaX;
                             double target3DCenterY = cameraLockState.Locked3DCenter.Y + centerDeltaY;
 
-                            double scaled3DWidth  = cameraLockState.Locked3DHalfWidth  * effectiveCombinedScale;
-                            double scaled3DHeight = cameraLockState.Locked3DHalfHeight * effectiveCombinedScale;
+                            double scaled3DHalfWidth  = cameraLockState.Locked3DHalfWidth  * effectiveCombinedScale;
+                            double scaled3DHalfHeight = cameraLockState.Locked3DHalfHeight * effectiveCombinedScale;
                             // Half extents are floored at MinimumHalfExtent so the zoom rectangle
                             // never collapses to a line or a point.
-                            double finalDrawingXExtents = Math.Max(scaled3DWidth,  MinimumHalfExtent);
-                            double finalDrawingYExtents = Math.Max(scaled3DHeight, MinimumHalfExtent);
+                            double finalDrawingXExtents = Math.Max(scaled3DHalfWidth,  MinimumHalfExtent);
+                            double finalDrawingYExtents = Math.Max(scaled3DHalfHeight, MinimumHalfExtent);
 
                             XYZ liveSectionMin = null;
                             XYZ liveSectionMax = null;
@@ -2131,10 +2127,10 @@ namespace ViewSync
                                 {
                                     target3DCenterX = (liveSectionMin.X + liveSectionMax.X) / 2.0;
                                     target3DCenterY = (liveSectionMin.Y + liveSectionMax.Y) / 2.0;
-                                    scaled3DWidth = Math.Abs(liveSectionMax.X - liveSectionMin.X) / 2.0;
-                                    scaled3DHeight = Math.Abs(liveSectionMax.Y - liveSectionMin.Y) / 2.0;
-                                    finalDrawingXExtents = Math.Max(scaled3DWidth, MinimumHalfExtent);
-                                    finalDrawingYExtents = Math.Max(scaled3DHeight, MinimumHalfExtent);
+                                    scaled3DHalfWidth = Math.Abs(liveSectionMax.X - liveSectionMin.X) / 2.0;
+                                    scaled3DHalfHeight = Math.Abs(liveSectionMax.Y - liveSectionMin.Y) / 2.0;
+                                    finalDrawingXExtents = Math.Max(scaled3DHalfWidth, MinimumHalfExtent);
+                                    finalDrawingYExtents = Math.Max(scaled3DHalfHeight, MinimumHalfExtent);
                                 }
                                 else
                                 {
@@ -2142,11 +2138,11 @@ namespace ViewSync
                                 }
                             }
 
-                            TraceSync($"3D sync target position for {FormatViewIdentity(activeInnerView)}: " +
+                            TraceSync($"3D sync target position for {FormatViewIdentity(targetView)}: " +
                                       $"CenterXY=({target3DCenterX:F4}, {target3DCenterY:F4}), " +
                                       $"LockedCenter={FormatPoint(cameraLockState.Locked3DCenter)}, " +
                                       $"LockedHalfXY=({cameraLockState.Locked3DHalfWidth:F4}, {cameraLockState.Locked3DHalfHeight:F4}), " +
-                                      $"RawHalfXY=({scaled3DWidth:F4}, {scaled3DHeight:F4}), " +
+                                      $"RawHalfXY=({scaled3DHalfWidth:F4}, {scaled3DHalfHeight:F4}), " +
                                       $"FinalHalfXY=({finalDrawingXExtents:F4}, {finalDrawingYExtents:F4}), " +
                                       $"HalfWidthClamped={finalDrawingXExtents <= MinimumHalfExtent}, HalfHeightClamped={finalDrawingYExtents <= MinimumHalfExtent}, " +
                                       $"AppliedLive3DZoomFit={hasLive3DSectionBoxBounds}");
@@ -2175,12 +2171,12 @@ namespace ViewSync
                                 // range (the range is at least 0.5) and 10% of the larger
                                 // horizontal half extent. For example, clips 0 and 20 with half
                                 // extents 150 give 10 ± 15.
-                                double depthZ = (planBottomZ + planTopZ) / 2.0;
-                                double viewRangeOriginalDistance = Math.Max(Math.Abs(planTopZ - planBottomZ), 0.5);
+                                double verticalCenterZ = (planBottomZ + planTopZ) / 2.0;
+                                double viewRangeHeight = Math.Max(Math.Abs(planTopZ - planBottomZ), 0.5);
                                 double halfRange = Math.Max(finalDrawingXExtents, finalDrawingYExtents) * 0.1;
-                                double verticalHalfRange = Math.Max(viewRangeOriginalDistance / 2.0, halfRange);
-                                finalDrawingZMin = depthZ - verticalHalfRange;
-                                finalDrawingZMax = depthZ + verticalHalfRange;
+                                double verticalHalfRange = Math.Max(viewRangeHeight / 2.0, halfRange);
+                                finalDrawingZMin = verticalCenterZ - verticalHalfRange;
+                                finalDrawingZMax = verticalCenterZ + verticalHalfRange;
                             }
 
                             double zCenter3D = (finalDrawingZMin + finalDrawingZMax) / 2.0;
@@ -2198,7 +2194,7 @@ namespace ViewSync
                                 target3DCenterY + finalDrawingYExtents,
                                 finalDrawingZMax);
 
-                            TraceSync($"Applying zoom sync to 3D target {FormatViewIdentity(activeInnerView)}: " +
+                            TraceSync($"Applying zoom sync to 3D target {FormatViewIdentity(targetView)}: " +
                                       $"Center=({target3DCenterX:F4}, {target3DCenterY:F4}), HalfSize=({finalDrawingXExtents:F4}, {finalDrawingYExtents:F4}), " +
                                       $"Vertical=({finalDrawingZMin:F4}, {finalDrawingZMax:F4}), " +
                                       $"Corner1={FormatPoint(correctedCorner1)}, Corner2={FormatPoint(correctedCorner2)}");
@@ -2262,20 +2258,20 @@ namespace ViewSync
                             }
                         }
 
-                        bool isLive2DSectionTarget = LiveSectionViewService.IsCurrentUserLive2DSectionName(activeInnerView.Name);
+                        bool isLive2DSectionTarget = LiveSectionViewService.IsCurrentUserLive2DSectionName(targetView.Name);
 
                         // Live 2D sections are excluded here because the live section event drives
                         // them.
-                        if (activeInnerView.ViewType == ViewType.Section &&
-                            activeInnerView.Id != activeView.Id &&
+                        if (targetView.ViewType == ViewType.Section &&
+                            targetView.Id != activeView.Id &&
                             maintainTargetPlanZ &&
                             !isLive2DSectionTarget)
                         {
-                            if (ViewSync.DoNotSyncViewsOnSheets && activeInnerView.ViewIsOnSheet())
+                            if (ViewSync.DoNotSyncViewsOnSheets && targetView.ViewIsOnSheet())
                             {
                                 if (isSyncDiagnosticsEnabled)
                                 {
-                                    TraceSync($"Skipping plan->section target on sheet: {FormatViewIdentity(activeInnerView)}");
+                                    TraceSync($"Skipping plan->section target on sheet: {FormatViewIdentity(targetView)}");
                                 }
 
                                 continue;
@@ -2290,7 +2286,7 @@ namespace ViewSync
 
                             if (isSyncDiagnosticsEnabled)
                             {
-                                TraceSync($"Plan->Section sync target={FormatViewIdentity(activeInnerView)} " +
+                                TraceSync($"Plan->Section sync target={FormatViewIdentity(targetView)} " +
                                           $"AppliedRect=[{FormatPoint(upperLeft)} -> {FormatPoint(bottomRight)}]");
                             }
                         }
@@ -2309,39 +2305,38 @@ namespace ViewSync
 
                 foreach (UIView view in uiViews)
                 {
-                    View activeInnerView = doc.GetElement(view.ViewId) as View;
+                    View targetView = doc.GetElement(view.ViewId) as View;
 
-                    if (activeInnerView.ViewType == ViewType.Elevation && activeInnerView.Id != activeView.Id)
+                    if (targetView.ViewType == ViewType.Elevation && targetView.Id != activeView.Id)
                     {
                         // Elevations facing the same or the exact opposite direction share a view
                         // plane orientation, so the rectangle is copied to them unchanged. Other
                         // elevations are skipped.
-                        if (activeInnerView.ViewDirection.IsAlmostEqualTo(activeView.ViewDirection) ||
-                            activeInnerView.ViewDirection.Negate().IsAlmostEqualTo(activeView.ViewDirection))
+                        if (targetView.ViewDirection.IsAlmostEqualTo(activeView.ViewDirection) ||
+                            targetView.ViewDirection.Negate().IsAlmostEqualTo(activeView.ViewDirection))
                         {
                             view.ZoomAndCenterRectangle(currentZoomCorners[0], currentZoomCorners[1]);
 
                             if (isSyncDiagnosticsEnabled)
                             {
-                                TraceSync($"Elevation->Elevation sync target={FormatViewIdentity(activeInnerView)} " +
-                                          $"TargetDirection={FormatPoint(activeInnerView.ViewDirection)} " +
+                                TraceSync($"Elevation->Elevation sync target={FormatViewIdentity(targetView)} " +
+                                          $"TargetDirection={FormatPoint(targetView.ViewDirection)} " +
                                           $"AppliedRect={FormatRectangle(currentZoomCorners)}");
                             }
                         }
                         else if (isSyncDiagnosticsEnabled)
                         {
-                            TraceSync($"Skipping elevation->elevation sync for {FormatViewIdentity(activeInnerView)}: " +
-                                      $"TargetDirection={FormatPoint(activeInnerView.ViewDirection)} does not match " +
+                            TraceSync($"Skipping elevation->elevation sync for {FormatViewIdentity(targetView)}: " +
+                                      $"TargetDirection={FormatPoint(targetView.ViewDirection)} does not match " +
                                       $"SourceDirection={FormatPoint(activeView.ViewDirection)}");
                         }
                     }
 
-                    string targetViewName = "";
-                    targetViewName = activeInnerView.Name;
+                    string targetViewName = targetView.Name;
 
                     // On an elevation source, only a section named exactly "ViewSyncSection"
                     // follows. Its Z range is the elevation's own, from the zoom corners.
-                    if (activeInnerView.ViewType == ViewType.Section && activeInnerView.Id != activeView.Id && targetViewName == "ViewSyncSection")
+                    if (targetView.ViewType == ViewType.Section && targetView.Id != activeView.Id && targetViewName == "ViewSyncSection")
                     {
                         XYZ upperLeft = currentZoomCorners[0];
                         XYZ bottomRight = currentZoomCorners[1];
@@ -2349,7 +2344,7 @@ namespace ViewSync
 
                         if (isSyncDiagnosticsEnabled)
                         {
-                            TraceSync($"Elevation->Section sync target={FormatViewIdentity(activeInnerView)} " +
+                            TraceSync($"Elevation->Section sync target={FormatViewIdentity(targetView)} " +
                                       $"SourceRect={FormatRectangle(currentZoomCorners)}, " +
                                       $"DepthZ={upperLeft.Z:F4}, TopZ={bottomRight.Z:F4}, " +
                                       $"AppliedRect=[{FormatPoint(upperLeft)} -> {FormatPoint(bottomRight)}]");
