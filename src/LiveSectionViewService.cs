@@ -904,28 +904,27 @@ namespace ViewSync
             // given the requested template. Its geometry is kept as is, and recreating for new
             // geometry is decided by NeedsLive2DSectionRecreate.
             View live2DView = FindLive2DView(doc, sectionKind);
-            var ectionView = live2DView as Autodesk.Revit.DB.ViewSection;
+            var sectionView = live2DView as Autodesk.Revit.DB.ViewSection;
 
-            if (ectionView != null)
+            if (sectionView != null)
             {
-                if (!string.Equals(ectionView.Name, viewName, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(sectionView.Name, viewName, StringComparison.OrdinalIgnoreCase))
                 {
-                    RenameView(ectionView, viewName);
+                    RenameView(sectionView, viewName);
                 }
 
-                ApplyTemplate(doc, ectionView, templateName);
+                ApplyTemplate(doc, sectionView, templateName);
                 ViewSyncLog.Info($"[ViewSync][LiveSection] Updated 2D section in-place '{viewName}' template='{templateName}' " +
-                                 $"ViewId={ectionView.Id}.");
-                return ectionView;
+                                 $"ViewId={sectionView.Id}.");
+                return sectionView;
             }
 
             // A non-section view matching the live name is left alone and no section is created.
             // Creating one would give two views matching the same pattern.
-            View conflictingView = live2DView;
-            if (conflictingView != null)
+            if (live2DView != null)
             {
                 ViewSyncLog.Info($"[ViewSync][LiveSection] Cannot create 2D section '{viewName}': existing view with same name " +
-                                 $"is type {conflictingView.ViewType} (Id={conflictingView.Id}).");
+                                 $"is type {live2DView.ViewType} (Id={live2DView.Id}).");
                 return null;
             }
 
@@ -1409,7 +1408,7 @@ namespace ViewSync
             // without changing the caller's value. The box origin then sits at world Y = model min
             // Y − 10 ft, not at the model centre. OriginX stays at the model centre, so the local
             // X span of ±NSHalfWidth is centred on the model.
-            var _ = g; _.OriginY = g.NSSectionOriginY;
+            var cutPlaneGeometry = g; cutPlaneGeometry.OriginY = g.NSSectionOriginY;
             var t = Transform.Identity;
             // This basis is right-handed. BasisX × BasisY = (−1,0,0) × (0,0,1) = (0,1,0), which
             // equals BasisZ. The view looks along +Y from the cut plane, and local Z runs towards
@@ -1417,7 +1416,7 @@ namespace ViewSync
             t.BasisX = XYZ.BasisX.Negate();
             t.BasisY = XYZ.BasisZ;
             t.BasisZ = XYZ.BasisY;
-            return BuildLive2DSectionBox(_, t, g.NSHalfWidth, g.NSDepth);
+            return BuildLive2DSectionBox(cutPlaneGeometry, t, g.NSHalfWidth, g.NSDepth);
         }
 
         // Section box for the EW section: BasisX = +Y, BasisY = +Z, BasisZ = +X,
@@ -1428,7 +1427,7 @@ namespace ViewSync
             // This is the EW counterpart. The copy moves OriginX onto the EW cut plane (model min
             // X − 10 ft) and keeps OriginY at the model centre, so local X spans ±EWHalfWidth
             // around it.
-            var _ = g; _.OriginX = g.EWSectionOriginX;
+            var cutPlaneGeometry = g; cutPlaneGeometry.OriginX = g.EWSectionOriginX;
             var t = Transform.Identity;
             // This basis is also right-handed. (0,1,0) × (0,0,1) = (1,0,0), which equals BasisZ.
             // The view looks along +X from the cut plane, and local Z runs towards the model's
@@ -1436,7 +1435,7 @@ namespace ViewSync
             t.BasisX = XYZ.BasisY;
             t.BasisY = XYZ.BasisZ;
             t.BasisZ = XYZ.BasisX;
-            return BuildLive2DSectionBox(_, t, g.EWHalfWidth, g.EWDepth);
+            return BuildLive2DSectionBox(cutPlaneGeometry, t, g.EWHalfWidth, g.EWDepth);
         }
 
         // Min/Max are in the box's local coordinates: local X spans ±halfWidth,

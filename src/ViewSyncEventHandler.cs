@@ -142,11 +142,11 @@ namespace ViewSync
 
                 // Offsets are separate from PlanViewRange.GetLevelId.
                 // Actual elevation = level project elevation + plane offset.
-                double topClipOffset = planViewRange.GetOffset(PlanViewPlane.CutPlane);
+                double cutPlaneOffset = planViewRange.GetOffset(PlanViewPlane.CutPlane);
                 double bottomClipOffset = planViewRange.GetOffset(PlanViewPlane.BottomClipPlane);
                 // Example: level elevation 10.0 with cut offset 4.0 gives viewTopZ 14.0; a bottom
                 // level at 10.0 with offset -1.0 gives viewBottomZ 9.0.
-                double viewTopZ = topLevel.ProjectElevation + topClipOffset;
+                double viewTopZ = topLevel.ProjectElevation + cutPlaneOffset;
                 double viewBottomZ = bottomLevel.ProjectElevation + bottomClipOffset;
 
                 XYZ rawCorner1 = zoomCorners[0];
@@ -174,7 +174,7 @@ namespace ViewSync
                 ViewSync.Live3DSectionName = live3DSectionName;
 
                 ViewSyncLog.Info($"[ViewSync][EventHandler] Execute: PlanView='{currentPlanView.Name}' Level='{currentPlanView.GenLevel?.Name}' " +
-                                 $"TopZ={viewTopZ:F2} (level '{topLevel.Name}' {topLevel.ProjectElevation:F2}+{topClipOffset:F2}) " +
+                                 $"TopZ={viewTopZ:F2} (level '{topLevel.Name}' {topLevel.ProjectElevation:F2}+{cutPlaneOffset:F2}) " +
                                  $"BottomZ={viewBottomZ:F2} (level '{bottomLevel.Name}' {bottomLevel.ProjectElevation:F2}+{bottomClipOffset:F2}) " +
                                  $"PlanCenter=({planCenter.X:F2},{planCenter.Y:F2}) " +
                                  $"ZoomCorners=[({zoomCorners[0].X:F2},{zoomCorners[0].Y:F2}) -> ({zoomCorners[1].X:F2},{zoomCorners[1].Y:F2})] " +
@@ -365,8 +365,8 @@ namespace ViewSync
                         {
                             // Both corners are set by one of the two branches below, which is what
                             // the null-forgiving uses rely on.
-                            XYZ? locked2DZoomRectMin = null;
-                            XYZ? locked2DZoomRectMax = null;
+                            XYZ? zoomRectMin = null;
+                            XYZ? zoomRectMax = null;
 
                             bool lockedZoomApplied = false;
                             if (ViewSync.Live2DZoomLock)
@@ -379,8 +379,8 @@ namespace ViewSync
                                     liveSectionUIView,
                                     planCenter,
                                     targetOrigin,
-                                    out locked2DZoomRectMin,
-                                    out locked2DZoomRectMax);
+                                    out zoomRectMin,
+                                    out zoomRectMax);
                             }
 
                             if (!lockedZoomApplied)
@@ -394,17 +394,17 @@ namespace ViewSync
                                     yHalfRange,
                                     sectionBottomZ,
                                     sectionTopZ,
-                                    out locked2DZoomRectMin,
-                                    out locked2DZoomRectMax);
+                                    out zoomRectMin,
+                                    out zoomRectMax);
                             }
 
                             ViewSyncLog.Info($"[ViewSync][EventHandler] 2D section zoom applied '{LiveSectionView.Name}': " +
                                              $"AdjTopZ={sectionTopZ:F2} " +
                                              $"AdjBottomZ={sectionBottomZ:F2} " +
                                              $"ZoomLock={ViewSync.Live2DZoomLock} " +
-                                             $"ZoomMin=({locked2DZoomRectMin!.X:F2},{locked2DZoomRectMin.Y:F2},{locked2DZoomRectMin.Z:F2}) " +
-                                             $"ZoomMax=({locked2DZoomRectMax!.X:F2},{locked2DZoomRectMax.Y:F2},{locked2DZoomRectMax.Z:F2})");
-                            liveSectionUIView.ZoomAndCenterRectangle(locked2DZoomRectMin, locked2DZoomRectMax);
+                                             $"ZoomMin=({zoomRectMin!.X:F2},{zoomRectMin.Y:F2},{zoomRectMin.Z:F2}) " +
+                                             $"ZoomMax=({zoomRectMax!.X:F2},{zoomRectMax.Y:F2},{zoomRectMax.Z:F2})");
+                            liveSectionUIView.ZoomAndCenterRectangle(zoomRectMin, zoomRectMax);
                         }
                         else
                         {
@@ -482,7 +482,7 @@ namespace ViewSync
 
                         // When Live3DManuallySetCrop is enabled and a section box already exists,
                         // the existing section box is left unchanged.
-                        bool use3DPlanRangeClipping = false;
+                        bool keepExistingSectionBox = false;
                         string zSource;
 
                         // A manual crop is kept only once a section box exists; before that the
@@ -492,7 +492,7 @@ namespace ViewSync
                             BoundingBoxXYZ? existingBox = v.GetSectionBox();
                             if (existingBox != null)
                             {
-                                use3DPlanRangeClipping = true;
+                                keepExistingSectionBox = true;
                                 zSource = "manual crop (existing section box left unchanged)";
                             }
                             else
@@ -507,7 +507,7 @@ namespace ViewSync
                             zSource = "plan view range bottom/top clip";
                         }
 
-                        if (use3DPlanRangeClipping)
+                        if (keepExistingSectionBox)
                         {
                             ViewSync.Live3DSectionName = v.Name;
                             ViewSyncLog.Info($"[ViewSync][EventHandler] 3D section box update skipped '{v.Name}': " +
