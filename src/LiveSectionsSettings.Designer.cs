@@ -39,8 +39,8 @@ namespace ViewSync
             this.groupBoxVerticalOffset = new System.Windows.Forms.GroupBox();
             this.label13 = new System.Windows.Forms.Label();
             this.label14 = new System.Windows.Forms.Label();
-            this.txtNSOffset = new System.Windows.Forms.TextBox();
-            this.txtBoxEWOffset = new System.Windows.Forms.TextBox();
+            this.txtTopPercent = new System.Windows.Forms.TextBox();
+            this.txtBottomPercent = new System.Windows.Forms.TextBox();
             this.groupBox8 = new System.Windows.Forms.GroupBox();
             this.chkLive3D = new System.Windows.Forms.CheckBox();
             this.label3 = new System.Windows.Forms.Label();
@@ -141,9 +141,9 @@ namespace ViewSync
             // groupBoxVerticalOffset
             // 
             this.groupBoxVerticalOffset.Controls.Add(this.label13);
-            this.groupBoxVerticalOffset.Controls.Add(this.txtNSOffset);
+            this.groupBoxVerticalOffset.Controls.Add(this.txtTopPercent);
             this.groupBoxVerticalOffset.Controls.Add(this.label14);
-            this.groupBoxVerticalOffset.Controls.Add(this.txtBoxEWOffset);
+            this.groupBoxVerticalOffset.Controls.Add(this.txtBottomPercent);
             this.groupBoxVerticalOffset.Location = new System.Drawing.Point(8, 104);
             this.groupBoxVerticalOffset.Name = "groupBoxVerticalOffset";
             this.groupBoxVerticalOffset.Size = new System.Drawing.Size(380, 50);
@@ -158,12 +158,12 @@ namespace ViewSync
             this.label13.Size = new System.Drawing.Size(45, 13);
             this.label13.Text = "Top %:";
             // 
-            // txtNSOffset
+            // txtTopPercent
             // 
-            this.txtNSOffset.Location = new System.Drawing.Point(58, 19);
-            this.txtNSOffset.Name = "txtNSOffset";
-            this.txtNSOffset.Size = new System.Drawing.Size(49, 20);
-            this.txtNSOffset.TabIndex = 2;
+            this.txtTopPercent.Location = new System.Drawing.Point(58, 19);
+            this.txtTopPercent.Name = "txtTopPercent";
+            this.txtTopPercent.Size = new System.Drawing.Size(49, 20);
+            this.txtTopPercent.TabIndex = 2;
             // 
             // label14
             // 
@@ -173,12 +173,12 @@ namespace ViewSync
             this.label14.Size = new System.Drawing.Size(57, 13);
             this.label14.Text = "Bottom %:";
             // 
-            // txtBoxEWOffset
+            // txtBottomPercent
             // 
-            this.txtBoxEWOffset.Location = new System.Drawing.Point(214, 19);
-            this.txtBoxEWOffset.Name = "txtBoxEWOffset";
-            this.txtBoxEWOffset.Size = new System.Drawing.Size(49, 20);
-            this.txtBoxEWOffset.TabIndex = 4;
+            this.txtBottomPercent.Location = new System.Drawing.Point(214, 19);
+            this.txtBottomPercent.Name = "txtBottomPercent";
+            this.txtBottomPercent.Size = new System.Drawing.Size(49, 20);
+            this.txtBottomPercent.TabIndex = 4;
             // 
             // groupBox8
             // 
@@ -338,8 +338,8 @@ namespace ViewSync
         private System.Windows.Forms.GroupBox groupBoxVerticalOffset;
         private System.Windows.Forms.Label label13;
         private System.Windows.Forms.Label label14;
-        private System.Windows.Forms.TextBox txtNSOffset;
-        private System.Windows.Forms.TextBox txtBoxEWOffset;
+        private System.Windows.Forms.TextBox txtTopPercent;
+        private System.Windows.Forms.TextBox txtBottomPercent;
         private System.Windows.Forms.GroupBox groupBox8;
         private System.Windows.Forms.CheckBox chkLive3D;
         private System.Windows.Forms.ComboBox cmbThreeDSectionName;

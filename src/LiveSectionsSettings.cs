@@ -473,8 +473,8 @@ namespace ViewSync
             cmbThreeDLiveZoomLevel.SelectedIndex = cmbThreeDLiveZoomLevel.Items.IndexOf(ConvertFromZoomLevel(LiveThreeDLiveZoomLevel));
             chkLiveThreeDLiveZoomFit.Checked = LiveThreeDLiveZoomFit;
             chkLive3DManuallySetCrop.Checked = Live3DManuallySetCrop;
-            txtNSOffset.Text = Live2DTopPercent.ToString();
-            txtBoxEWOffset.Text = Live2DBottomPercent.ToString();
+            txtTopPercent.Text = Live2DTopPercent.ToString();
+            txtBottomPercent.Text = Live2DBottomPercent.ToString();
             // TrackBar throws if the value lies outside its range (0..8 in the designer), so
             // liveSectionDelay must stay within it.
             trackBar2.Value = liveSectionDelay;
@@ -508,8 +508,8 @@ namespace ViewSync
             // Both values must parse with the current culture and lie in 0..100 inclusive. "NaN"
             // parses but fails the range test. On failure the dialog stays open and no field is
             // changed.
-            if (!ValidatePercent(txtNSOffset.Text, out double topPercent) ||
-                !ValidatePercent(txtBoxEWOffset.Text, out double bottomPercent))
+            if (!ValidatePercent(txtTopPercent.Text, out double topPercent) ||
+                !ValidatePercent(txtBottomPercent.Text, out double bottomPercent))
             {
                 new TaskDialog(ViewSyncResources.Msg_Error)
                 {
@@ -766,30 +766,30 @@ namespace ViewSync
             }
         }
 
-        private ViewSyncZoomLevel ConvertToZoomLevel(string v)
+        private ViewSyncZoomLevel ConvertToZoomLevel(string zoomLevelText)
         {
-            if (v == ViewSyncResources.Zoom_VeryLoose)
+            if (zoomLevelText == ViewSyncResources.Zoom_VeryLoose)
                 return ViewSyncZoomLevel.VERY_LOOSE;
-            else if (v == ViewSyncResources.Zoom_Loose)
+            else if (zoomLevelText == ViewSyncResources.Zoom_Loose)
                 return ViewSyncZoomLevel.LOOSE;
-            else if (v == ViewSyncResources.Zoom_Tight)
+            else if (zoomLevelText == ViewSyncResources.Zoom_Tight)
                 return ViewSyncZoomLevel.TIGHT;
-            else if (v == ViewSyncResources.Zoom_VeryTight)
+            else if (zoomLevelText == ViewSyncResources.Zoom_VeryTight)
                 return ViewSyncZoomLevel.VERY_TIGHT;
 
             // Null or unrecognised text maps to STANDARD.
             return ViewSyncZoomLevel.STANDARD;
         }
 
-        private string ConvertFromZoomLevel(ViewSyncZoomLevel v)
+        private string ConvertFromZoomLevel(ViewSyncZoomLevel zoomLevel)
         {
-            if (v == ViewSyncZoomLevel.VERY_LOOSE)
+            if (zoomLevel == ViewSyncZoomLevel.VERY_LOOSE)
                 return ViewSyncResources.Zoom_VeryLoose;
-            else if (v == ViewSyncZoomLevel.LOOSE)
+            else if (zoomLevel == ViewSyncZoomLevel.LOOSE)
                 return ViewSyncResources.Zoom_Loose;
-            else if (v == ViewSyncZoomLevel.TIGHT)
+            else if (zoomLevel == ViewSyncZoomLevel.TIGHT)
                 return ViewSyncResources.Zoom_Tight;
-            else if (v == ViewSyncZoomLevel.VERY_TIGHT)
+            else if (zoomLevel == ViewSyncZoomLevel.VERY_TIGHT)
                 return ViewSyncResources.Zoom_VeryTight;
 
             // Any level not listed above maps to the standard text.

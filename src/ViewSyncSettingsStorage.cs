@@ -57,7 +57,7 @@ namespace ViewSync
         {
             if (_settingsChanged || saveAnyway == true)
             {
-                StreamWriter xmlTextWriter = null;
+                StreamWriter streamWriter = null;
                 try
                 {
                     // Without an existing document path, every project shares this default file
@@ -87,8 +87,8 @@ namespace ViewSync
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(ViewSyncSettingsStorage));
                     // Passing false as the second argument overwrites the whole file instead of
                     // appending a second XML document to it.
-                    xmlTextWriter = new StreamWriter(appSettingsPath, false);
-                    xmlSerializer.Serialize(xmlTextWriter, this);
+                    streamWriter = new StreamWriter(appSettingsPath, false);
+                    xmlSerializer.Serialize(streamWriter, this);
                     // The flag is cleared only after Serialize returns, so a failed write leaves
                     // the change pending.
                     _settingsChanged = false;
@@ -103,9 +103,9 @@ namespace ViewSync
                 {
                     // The finally block closes the writer even when serialization fails part-way,
                     // so the file handle is released.
-                    if (xmlTextWriter != null)
+                    if (streamWriter != null)
                     {
-                        xmlTextWriter.Close();
+                        streamWriter.Close();
                     }
                 }
             }
