@@ -30,7 +30,7 @@ namespace ViewSync
 
         private const string TAB_NAME = "ViewSync";
         public const string VIEWSYNC_APP_NAME = "ViewSync";
-        private const string ABOUT_PANEL_NAME = "Live Sections";
+        private const string LIVE_SECTIONS_PANEL_NAME = "Live Sections";
         private const string LicenseDefaultCompanyName = "Solletro";
         private const string LicenseDefaultProductDisplayName = "Solletro ViewSync 2.0";
         private const string LicenseDefaultStorageFileName = "license.dat";
@@ -79,7 +79,7 @@ namespace ViewSync
         public static UI.ViewSyncLanguage SavedLanguage;
         private int removePos;
         /// <summary>
-        /// Unused in the shown code except for being set during startup.
+        /// Unused except for being set during startup.
         /// </summary>
         private string contentsPath;
         private static string appPath = Path.GetDirectoryName(typeof(ViewSync).Assembly.Location);
@@ -202,8 +202,7 @@ namespace ViewSync
             // button state logic read the licence tier right away.
             Licensing.ViewSyncLicenseService.Initialize(CreateSolletroLicenseOptions());
 
-            Result result = SetupRibbon(application);
-            return result;
+            return SetupRibbon(application);
         }
 
         /// <summary>
@@ -497,8 +496,8 @@ namespace ViewSync
             SyncToggleData.LargeImage = syncLargeImage;
             SyncToggleData.Image = syncSmallImage;
             SyncToggleData.ToolTip = UI.ViewSyncResources.ToolTip_SyncViews;
-            ContextualHelp SyncToggleContextHelp = new ContextualHelp(ContextualHelpType.Url, "http://www.vendor.example/viewsync.html");
-            SyncToggleData.SetContextualHelp(SyncToggleContextHelp);
+            ContextualHelp viewSyncContextHelp = new ContextualHelp(ContextualHelpType.Url, "http://www.vendor.example/viewsync.html");
+            SyncToggleData.SetContextualHelp(viewSyncContextHelp);
 
 
             // sync settings button (push button)
@@ -513,7 +512,7 @@ namespace ViewSync
             SyncSettingsData.LargeImage = syncSettingsLargeImage;
             SyncSettingsData.Image = syncSettingsSmallImage;
             SyncSettingsData.ToolTip = UI.ViewSyncResources.ToolTip_Settings;
-            SyncSettingsData.SetContextualHelp(SyncToggleContextHelp);
+            SyncSettingsData.SetContextualHelp(viewSyncContextHelp);
 
             // 2D Live Section Button
             PushButtonData Sync2DLiveSectionsData = new PushButtonData("btnSync2DLiveSections",
@@ -531,7 +530,7 @@ namespace ViewSync
             Sync2DLiveSectionsData.LargeImage = sync2DLiveSectionsLargeImage;
             Sync2DLiveSectionsData.Image = sync2DLiveSectionsSmallImage;
             Sync2DLiveSectionsData.ToolTip = UI.ViewSyncResources.ToolTip_2DLiveSections;
-            Sync2DLiveSectionsData.SetContextualHelp(SyncToggleContextHelp);
+            Sync2DLiveSectionsData.SetContextualHelp(viewSyncContextHelp);
 
 
             // 3D Live Section Button
@@ -550,7 +549,7 @@ namespace ViewSync
             Sync3DLiveSectionsData.LargeImage = sync3DLiveSectionsLargeImage;
             Sync3DLiveSectionsData.Image = sync3DLiveSectionsSmallImage;
             Sync3DLiveSectionsData.ToolTip = UI.ViewSyncResources.Ribbon_Sync3DLiveSections;
-            Sync3DLiveSectionsData.SetContextualHelp(SyncToggleContextHelp);
+            Sync3DLiveSectionsData.SetContextualHelp(viewSyncContextHelp);
 
             // Live zoom lock buttons (toggle)
             PushButtonData Sync2DLiveSectionsLockData = new PushButtonData("btnLiveSections2DLock",
@@ -566,7 +565,7 @@ namespace ViewSync
             Sync2DLiveSectionsLockData.LargeImage = lock2DLargeImage;
             Sync2DLiveSectionsLockData.Image = lock2DSmallImage;
             Sync2DLiveSectionsLockData.ToolTip = GetLocalizedText("ToolTip_LiveSections2DLock", "Lock live 2D section zoom while keeping section centering synced to the plan.");
-            Sync2DLiveSectionsLockData.SetContextualHelp(SyncToggleContextHelp);
+            Sync2DLiveSectionsLockData.SetContextualHelp(viewSyncContextHelp);
 
             PushButtonData Sync3DLiveSectionsLockData = new PushButtonData("btnLiveSections3DLock",
                                                         GetLocalizedText("Ribbon_LiveSections3DLock", "Lock 3D"),
@@ -581,24 +580,24 @@ namespace ViewSync
             Sync3DLiveSectionsLockData.LargeImage = lock3DLargeImage;
             Sync3DLiveSectionsLockData.Image = lock3DSmallImage;
             Sync3DLiveSectionsLockData.ToolTip = GetLocalizedText("ToolTip_LiveSections3DLock", "Lock live 3D zoom and camera direction while keeping centering synced to the plan.");
-            Sync3DLiveSectionsLockData.SetContextualHelp(SyncToggleContextHelp);
+            Sync3DLiveSectionsLockData.SetContextualHelp(viewSyncContextHelp);
 
-            SplitButtonData sb = new SplitButtonData("ViewSyncSB", UI.ViewSyncResources.ViewSyncApp);
+            SplitButtonData splitButtonData = new SplitButtonData("ViewSyncSB", UI.ViewSyncResources.ViewSyncApp);
             // The split button holds the sync toggle plus the settings, language and about
             // entries.
-            SplitButton sbutton = thisRibbonPanel.AddItem(sb) as SplitButton;
+            SplitButton splitButton = thisRibbonPanel.AddItem(splitButtonData) as SplitButton;
 
             // Keeping the split button from following the last-used item ensures its face always
             // shows the first item, the sync toggle.
-            sbutton.IsSynchronizedWithCurrentItem = false;
-            sbutton.SetContextualHelp(SyncToggleContextHelp);
+            splitButton.IsSynchronizedWithCurrentItem = false;
+            splitButton.SetContextualHelp(viewSyncContextHelp);
 
-            _SyncToggle = sbutton.AddPushButton(SyncToggleData);
+            _SyncToggle = splitButton.AddPushButton(SyncToggleData);
 
-            _SyncSettings = sbutton.AddPushButton(SyncSettingsData);
-            _ChooseLanguages = sbutton.AddPushButton(BuildLanguagePushButtonData());
+            _SyncSettings = splitButton.AddPushButton(SyncSettingsData);
+            _ChooseLanguages = splitButton.AddPushButton(BuildLanguagePushButtonData());
 
-            _AboutSolletro = sbutton.AddPushButton(BuildAboutPushButtonData());
+            _AboutSolletro = splitButton.AddPushButton(BuildAboutPushButtonData());
             PushButtonData liveSectionsSettingsData = new PushButtonData("btnLiveSectionsSettings",
                                                                         UI.ViewSyncResources.Ribbon_LiveSectionsSettings,
                                                                         appDLL,
@@ -607,7 +606,7 @@ namespace ViewSync
             liveSectionsSettingsData.LargeImage = LoadContrastEnhancedIcon(new Uri("pack://application:,,,/ViewSync;component/UI/Images/Icons/ViewSyncSettings_RV_32x32.png", UriKind.Absolute));
             liveSectionsSettingsData.Image = LoadContrastEnhancedIcon(new Uri("pack://application:,,,/ViewSync;component/UI/Images/Icons/ViewSyncSettings_RV_16x16.png", UriKind.Absolute));
             liveSectionsSettingsData.ToolTip = UI.ViewSyncResources.ToolTip_LiveSectionsSettings;
-            liveSectionsSettingsData.SetContextualHelp(SyncToggleContextHelp);
+            liveSectionsSettingsData.SetContextualHelp(viewSyncContextHelp);
 
             PushButtonData removeLiveViewsData = new PushButtonData("btnRemoveLiveViews",
                 GetLocalizedText("Ribbon_RemoveLiveViews", "Remove"),
@@ -618,7 +617,7 @@ namespace ViewSync
             removeLiveViewsData.ToolTip = GetLocalizedText(
                 "ToolTip_RemoveLiveViews",
                 "Delete all working live 2D/3D views and turn off live 2D/3D modes.");
-            removeLiveViewsData.SetContextualHelp(SyncToggleContextHelp);
+            removeLiveViewsData.SetContextualHelp(viewSyncContextHelp);
 
             PushButtonData helpData = BuildHelpPushButtonData();
             // Purchase is offered only when live features are unlocked (IsPro) but the licence is
@@ -751,12 +750,11 @@ namespace ViewSync
             PushButtonData dataHelp,
             PushButtonData dataPurchase)
         {
-            const string liveSectionsPanelName = ABOUT_PANEL_NAME;
             RibbonPanel liveSectionsPanel = null;
 
             foreach (RibbonPanel panel in application.GetRibbonPanels(VIEWSYNC_APP_NAME))
             {
-                if (panel.Name == liveSectionsPanelName)
+                if (panel.Name == LIVE_SECTIONS_PANEL_NAME)
                 {
                     liveSectionsPanel = panel;
                     break;
@@ -765,7 +763,7 @@ namespace ViewSync
 
             if (liveSectionsPanel == null)
             {
-                liveSectionsPanel = application.CreateRibbonPanel(VIEWSYNC_APP_NAME, liveSectionsPanelName);
+                liveSectionsPanel = application.CreateRibbonPanel(VIEWSYNC_APP_NAME, LIVE_SECTIONS_PANEL_NAME);
             }
 
             _2DLiveSectionButton = liveSectionsPanel.AddItem(data2D);

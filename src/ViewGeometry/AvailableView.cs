@@ -57,12 +57,11 @@ namespace ViewSync.ViewGeometry
             // both directions.
             var absRatio = ratio > 1 ? ratio : 1 / ratio;
 
-            var change = new CameraViewChange()
+            return new CameraViewChange()
             {
                 ChangeInZoomRatio = 1 / ratio,
                 HasChanged = Math.Round(Math.Abs(absRatio), 1) > 1
             };
-            return change;
         }
 
         public void ApplyViewSynchronisation(CameraViewChange leadCameraChange)
@@ -79,8 +78,7 @@ namespace ViewSync.ViewGeometry
 
             if (typeMatch)
             {
-                double ratio = leadCameraChange.ChangeInZoomRatio;
-                UIView.Zoom(ratio);
+                UIView.Zoom(leadCameraChange.ChangeInZoomRatio);
             }
         }
 
